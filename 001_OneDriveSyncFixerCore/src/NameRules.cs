@@ -104,8 +104,8 @@ public static class NameRules
         foreach (char c in original)
             sb.Append(CloudInvalidChars.Contains(c) || char.IsControl(c) ? '-' : c);
         string name = VtiToken.Replace(sb.ToString(), "-vti-");
-        // Spaces are trimmed again after the dots, so "a. ." becomes "a" instead of "a. ".
-        name = name.Trim(' ').TrimEnd('.').TrimEnd(' ');
+        // Trailing dots and spaces are trimmed together, so "a. ." becomes "a" instead of "a.".
+        name = name.Trim(' ').TrimEnd('.', ' ');
         if (name.Length == 0) return "";
         // A prefix breaks the device match, for example "CON.txt" becomes "_CON.txt".
         if (IsReservedDeviceName(name)) name = "_" + name;

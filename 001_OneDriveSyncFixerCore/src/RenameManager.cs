@@ -13,6 +13,12 @@ public sealed class RenameRecord
     public string State { get; set; } = "Pending";
 }
 
+/// <summary>
+/// The outcome of a rename or undo batch: how many items were changed, how many were skipped, and
+/// one message per skipped item.
+/// </summary>
+public sealed record OperationResult(int Applied, int Skipped, IReadOnlyList<string> Messages);
+
 public sealed class RenameManager
 {
     private readonly string _journalFile;
