@@ -69,9 +69,11 @@ public sealed class RenameManager
                 }
                 var record = new RenameRecord { BatchId = batch, OriginalPath = original, NewPath = destination, IsDirectory = item.IsDirectory, WhenUtc = DateTime.UtcNow, State = "Pending" };
                 // The record is saved as Pending before the move, so a crash between the two steps
-                // leaves a trace that undo can recognise.
+                // leaves a trace that undo can recognise; a move that throws marks it Failed, which
+                // undo leaves alone.
                 _records.Add(record); Save();
-                if (item.IsDirectory) Directory.Move(original, destination); else File.Move(original, destination);
+                try { if (item.IsDirectory) Directory.Move(original, destination); else File.Move(original, destination); }
+                catch { record.State = "Failed"; Save(); throw; }
                 record.State = "Applied"; Save(); success++;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException or System.Security.SecurityException)

@@ -40,6 +40,25 @@ public class RenameManagerTests
     }
 
     [Fact]
+    public void A_move_that_fails_is_left_out_of_its_batch_undo()
+    {
+        using var tree = new TempFolder();
+        string data = Path.Combine(tree.Root, "data");
+        tree.File(Path.Combine("data", "note?.txt"));
+        tree.File(Path.Combine("data", "x:y.txt"));
+        var items = LocalScanner.Scan(data).Items;
+        // The journal is first written where "note?.txt" is to go, so that move fails after its record was saved.
+        var manager = new RenameManager(Path.Combine(data, "note-.txt"));
+
+        OperationResult applied = manager.Apply(items);
+        OperationResult undone = manager.UndoLastBatch();
+
+        Assert.Equal((1, 1), (applied.Applied, applied.Skipped));
+        Assert.Equal((1, 0), (undone.Applied, undone.Skipped));
+        Assert.True(File.Exists(Path.Combine(data, "x:y.txt")));
+    }
+
+    [Fact]
     public void Undo_with_nothing_to_undo_says_so()
     {
         using var tree = new TempFolder();
