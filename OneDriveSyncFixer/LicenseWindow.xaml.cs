@@ -1,7 +1,5 @@
-using System;
 using System.Windows;
 using System.Windows.Media;
-using Brushes = System.Windows.Media.Brushes;
 using OneDriveSyncFixer.Core;
 
 namespace OneDriveSyncFixer;
@@ -120,7 +118,7 @@ public partial class LicenseWindow : Window
     }
 
     private static Brush ColorBrush(byte r, byte g, byte b) =>
-        new SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
+        new SolidColorBrush(Color.FromRgb(r, g, b));
 
     /// <summary>
     /// RefreshState is called first because it resets ActivationStatus; the optional text must be
