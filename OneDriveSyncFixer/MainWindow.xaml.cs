@@ -318,8 +318,8 @@ public partial class MainWindow : Window
             // The indexes follow the FilterBox item order: 0 is All, 1 is Action needed, 2 is
             // Advisory, 3 is Supported renames. Reordering the ComboBoxItems changes what each
             // number means.
-            var fkind = FilterBox?.SelectedIndex ?? 0;
-            return fkind switch
+            var freeFilter = FilterBox?.SelectedIndex ?? 0;
+            return freeFilter switch
             {
                 1 => free.Severity == "Action needed",
                 2 => free.Severity == "Advisory",
@@ -338,8 +338,8 @@ public partial class MainWindow : Window
         {
             return false;
         }
-        var kind = FilterBox?.SelectedIndex ?? 0;
-        return kind switch
+        var filter = FilterBox?.SelectedIndex ?? 0;
+        return filter switch
         {
             1 => item.Severity == "Action needed",
             2 => item.Severity == "Advisory",
